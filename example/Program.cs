@@ -36,7 +36,7 @@ internal static class Program
             {
                 if (words.Length > 0) seconds += Act(words, line);
             }
-            catch (Exception exception) when (exception is FormatException or ArgumentException or IndexOutOfRangeException or NullReferenceException)
+            catch (Exception exception) when (exception is FormatException or ArgumentException or IndexOutOfRangeException)
             {
                 Say($"can't do \"{line}\": {exception.Message}");
             }
@@ -79,7 +79,9 @@ internal static class Program
                 else if (Player.m_hoveringPiece != null) Say($"hover: {Localization.instance.Localize(Player.m_hoveringPiece.m_name)}");
                 break;
             case "use":
-                Say($"use: {PieceAt(words[1]).GetComponent<CraftingStation>().Interact(Player, false, words.Length > 2 && words[2] == "alt")}");
+                var used = PieceAt(words[1]).GetComponent<CraftingStation>();
+                if (used == null) Say($"nothing to use on piece {words[1]}");
+                else Say($"use: {used.Interact(Player, false, words.Length > 2 && words[2] == "alt")}");
                 break;
             case "map":
                 Minimap.instance.m_mode = words[1] switch { "small" => Minimap.MapMode.Small, "large" => Minimap.MapMode.Large, _ => Minimap.MapMode.None };

@@ -31,8 +31,9 @@ public class CraftingStation : MonoBehaviour
     // 1 plus the kinds of its extensions placed within 5 m.
     public int GetLevel(bool checkExtensions = true)
     {
+        if (!checkExtensions) return 1;
         var kinds = new HashSet<string>();
-        foreach (var extension in checkExtensions ? StationExtension.m_allExtensions : new List<StationExtension>())
+        foreach (var extension in StationExtension.m_allExtensions)
         {
             if (extension.m_craftingStation.m_name == m_name && Vector3.Distance(extension.transform.position, transform.position) < 5f)
                 kinds.Add(extension.name);

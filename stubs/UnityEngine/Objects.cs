@@ -45,8 +45,6 @@ namespace UnityEngine
         internal bool m_inScene = true;
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
-
         // A RectTransform among the types replaces the Transform.
         public GameObject(string name, params Type[] components)
         {

@@ -101,10 +101,8 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture };
     }
 
     public sealed class Canvas : Behaviour
@@ -142,7 +140,6 @@ namespace UnityEngine
     {
         public Vector3 point;
         public float distance;
-        public Collider collider;
     }
 
     public static class Physics
@@ -168,7 +165,7 @@ namespace UnityEngine
                     !Slab(origin.z, way.z, min.z, max.z, ref near, ref far) || near < 0f || near > maxDistance) continue;
                 maxDistance = near;
                 found = true;
-                hitInfo = new RaycastHit { point = origin + way * near, distance = near, collider = box };
+                hitInfo = new RaycastHit { point = origin + way * near, distance = near };
             }
             return found;
         }

@@ -177,7 +177,6 @@ namespace UnityEngine
         public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
 
         public Vector3 max => center + size * 0.5f;
-        public Vector3 min => center - size * 0.5f;
     }
 
     public struct LayerMask

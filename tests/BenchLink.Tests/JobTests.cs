@@ -79,10 +79,12 @@ namespace BenchLink.Tests
         [Fact]
         public void NoticesTellOfADuplicateJustPlacedAndOfAChangedCluster()
         {
-            var output = Example.Run(Example.NewFolder(), "place workbench 0 0", "place forge 15 0", "place forge 5 10", "screen", "wait 5", "screen",
+            var output = Example.Run(Example.NewFolder(), "place workbench 0 0", "place forge 15 0", "place forge 5 10", "screen", "wait 2.5", "screen", "wait 2", "screen",
                 "remove 2", "wait 4", "place workbench 300 0", "wait 4");
             Assert.Contains("[centre] Duplicate Forge: it won't extend the cluster\nplayer at (0, 0, 0) facing 0, hammer off\n" +
                             "centre \"Duplicate Forge: it won't extend the cluster\" alpha 1\n", output);
+            // Fading from 3 s after it was shown, where the game would keep it a second longer.
+            Assert.Contains("centre \"Duplicate Forge: it won't extend the cluster\" alpha 0.38\n", output);
             Assert.Contains("centre \"Duplicate Forge: it won't extend the cluster\" alpha 0\n[centre] Cluster Forge changed!\npiece 4", output);
             Assert.EndsWith("piece 4: workbench at (300, 0, 0)\n", output);
         }
@@ -90,11 +92,11 @@ namespace BenchLink.Tests
         [Fact]
         public void AltUseLightsTheWholeCluster()
         {
-            var output = Example.Run(Example.NewFolder(), "place workbench 0 0", "place chopping_block 1 1", "place forge 15 0", "move 0 -1", "use 1 alt",
+            var output = Example.Run(Example.NewFolder(), "place workbench 0 0", "place chopping_block 1 1", "place forge 15 0", "move 0 -1", "hover 1", "use 1 alt",
                 "screen", "move 0 -1 0 180", "screen", "wait 4", "screen", "use 1", "place workbench 100 0", "move 100 -1", "use 4 alt",
                 "move 0 -1", "place forge 5 10", "use 5 alt");
             var screens = output.Split("player at ");
-            Assert.Contains("use: False\n[top-left] Showing 2 linked stations", screens[0]);
+            Assert.Contains("[Left Shift + E] Show linked stations\nuse: False\n[top-left] Showing 2 linked stations", screens[0]);
             Assert.Contains("glow on piece 1", screens[1]);
             Assert.Contains("glow on piece 3", screens[1]);
             Assert.Contains("marker at (960, 624.8): \"Workbench / Level 2 of 3 · 1 m\", arrow at 0 degrees", screens[1]);
