@@ -5,7 +5,7 @@ using System.Text;
 using Jotunn.Entities;
 using UnityEngine;
 
-namespace BenchLink
+namespace BenchLink.Legacy
 {
     internal sealed class BenchLinkCommand : ConsoleCommand
     {

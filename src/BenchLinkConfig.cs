@@ -1,6 +1,6 @@
 using BepInEx.Configuration;
 
-namespace BenchLink
+namespace BenchLink.Legacy
 {
     internal static class BenchLinkConfig
     {

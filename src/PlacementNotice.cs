@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace BenchLink
+namespace BenchLink.Legacy
 {
     // Reports changes to the clusters you're in range of, and says about the station you just
     // placed whether it's a duplicate that won't extend its cluster.

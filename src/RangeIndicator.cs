@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace BenchLink
+namespace BenchLink.Legacy
 {
     // Vanilla only shows the range circle of the station being hovered. This keeps the circles
     // of every cluster you're in range of lit.

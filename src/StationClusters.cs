@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace BenchLink
+namespace BenchLink.Legacy
 {
     // The live set of crafting stations and the graph built from them, rebuilt at most once a
     // second unless the version or LinkSlack changes.

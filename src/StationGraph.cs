@@ -1,6 +1,6 @@
 using System;
 
-namespace BenchLink
+namespace BenchLink.Legacy
 {
     internal readonly struct StationNode
     {

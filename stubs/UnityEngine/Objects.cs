@@ -33,6 +33,8 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             Engine.Clone(original, position, rotation);
 
+        public int GetInstanceID() => GetHashCode();
+
         internal Object Copy() => (Object)MemberwiseClone();
 
         private static bool Alive(Object value) => value is not null && !value.m_destroyed;
