@@ -150,7 +150,7 @@ namespace BenchLink.Clusters
         // in m^2. Point sampling with a doubling cell size (until at most maxCells
         // cells span the bounds) keeps worst-case cost fixed however far the bubbles
         // spread; covered cells are summed, so a double-covered arc is not counted twice.
-        public (double allTypes, double anyTyper) EstimateAreas(int cluster, int maxCells)
+        public (double allTypes, double anyType) EstimateAreas(int cluster, int maxCells)
         {
             var (minX, minZ, maxX, maxZ) = ClusterBounds(cluster);
             var cell = 1f;
