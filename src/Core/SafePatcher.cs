@@ -508,11 +508,11 @@ namespace BenchLink.Core
         private static HashSet<string> FindOwners(Exception exception, MethodBase original, out bool core)
         {
             // Stack frames run from the throwing method outward. Every frame in our assembly sets
-            // inGame, and the first one whose outermost type is a patch class decides on its own:
+            // inOurCode, and the first one whose outermost type is a patch class decides on its own:
             // a core class sets core, and a feature class gives that single feature.
             var owners = new HashSet<string>();
             core = false;
-            var inGame = false;
+            var inOurCode = false;
             // GetFrames can return null, which is treated as no frames.
             var frames = new StackTrace(exception, false).GetFrames() ?? Array.Empty<StackFrame>();
             foreach (var frame in frames)
@@ -522,7 +522,7 @@ namespace BenchLink.Core
                 {
                     continue;
                 }
-                inGame = true;
+                inOurCode = true;
                 if (Owners.TryGetValue(type, out var owner))
                 {
                     core = owner == null;
@@ -534,7 +534,7 @@ namespace BenchLink.Core
                 }
             }
             // When no frame is in our code, nothing is blamed and Guard passes the exception on.
-            if (!inGame)
+            if (!inOurCode)
             {
                 return owners;
             }
@@ -563,10 +563,10 @@ namespace BenchLink.Core
             // Records whether the mod was on. If it was, a patched method may be running, so
             // unpatching is deferred; during PatchAll the mod is still off and the patches come
             // out at once.
-            var everything = ModEnabled;
+            var wasEnabled = ModEnabled;
             ModEnabled = false;
             _log.LogError($"The mod is off: {reason}. The game may have changed; wait for an update of this mod.");
-            if (everything)
+            if (wasEnabled)
             {
                 // the patched original may be the thing that is running right now
                 ThreadingHelper.Instance.StartSyncInvoke(_harmony.UnpatchSelf);
