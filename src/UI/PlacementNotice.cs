@@ -45,10 +45,9 @@ namespace BenchLink.UI
 
             StationClusters.Poll();
 
-            string formerLabel;
-            if (StationClusters.TryTakeChanged(out formerLabel))
+            if (StationClusters.TryTakeChanged(out var changed))
             {
-                Show(Localization.instance.Localize("$benchlink_cluster_changed", Localization.instance.Localize(formerLabel)));
+                Show(Localization.instance.Localize("$benchlink_cluster_changed", Localization.instance.Localize(changed)));
             }
 
             if (_justPlaced == null)
