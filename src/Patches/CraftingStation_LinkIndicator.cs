@@ -18,7 +18,7 @@ namespace BenchLink.Patches;
 /// using the bench.
 /// </summary>
 [HarmonyPatch(typeof(CraftingStation), nameof(CraftingStation.Interact))]
-[Feature("Cluster highlight")]
+[Feature(ClusterHighlight.Feature)]
 internal static class CraftingStation_Interact_Patch
 {
     private static bool Prefix(CraftingStation __instance, Humanoid user, bool repeat, bool alt, ref bool __result)
@@ -41,7 +41,7 @@ internal static class CraftingStation_Interact_Patch
 /// Tells the local player, within use distance of a bench, how to highlight its linked cluster.
 /// </summary>
 [HarmonyPatch(typeof(CraftingStation), nameof(CraftingStation.GetHoverText))]
-[Feature("Cluster highlight")]
+[Feature(ClusterHighlight.Feature)]
 internal static class CraftingStation_GetHoverText_Patch
 {
     private static void Postfix(CraftingStation __instance, ref string __result)
