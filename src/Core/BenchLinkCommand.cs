@@ -5,6 +5,7 @@
  * distances, link tests and area estimates.
  */
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using BenchLink.Clusters;
@@ -82,7 +83,7 @@ internal sealed class BenchLinkCommand : ConsoleCommand
     }
 
     private static void Describe(Terminal context, StationGraph graph,
-                                 System.Collections.Generic.IReadOnlyList<CraftingStation> stations,
+                                 IReadOnlyList<CraftingStation> stations,
                                  int cluster, Vector3 origin)
     {
         context.AddString($"Cluster {cluster} ({graph.ClusterSize(cluster)} stations)");

@@ -6,6 +6,7 @@
  * the next, and _tinted records which stations carry a property block. _cache holds each marker's
  * renderers until StationClusters.Version changes.
  */
+using System.Collections.Generic;
 using BenchLink.Clusters;
 using UnityEngine;
 
@@ -30,10 +31,10 @@ namespace BenchLink.UI
         /// _shown is what the last update turned on; _next is built fresh on each update and then
         /// copied into _shown.
         /// </summary>
-        private readonly System.Collections.Generic.List<CraftingStation> _shown = new System.Collections.Generic.List<CraftingStation>();
-        private readonly System.Collections.Generic.List<CraftingStation> _next = new System.Collections.Generic.List<CraftingStation>();
-        private readonly System.Collections.Generic.HashSet<CraftingStation> _tinted = new System.Collections.Generic.HashSet<CraftingStation>();
-        private readonly System.Collections.Generic.Dictionary<CraftingStation, MarkerRenderers> _cache = new System.Collections.Generic.Dictionary<CraftingStation, MarkerRenderers>();
+        private readonly List<CraftingStation> _shown = new List<CraftingStation>();
+        private readonly List<CraftingStation> _next = new List<CraftingStation>();
+        private readonly HashSet<CraftingStation> _tinted = new HashSet<CraftingStation>();
+        private readonly Dictionary<CraftingStation, MarkerRenderers> _cache = new Dictionary<CraftingStation, MarkerRenderers>();
         private readonly MaterialPropertyBlock _block = new MaterialPropertyBlock();
 
         private int[] _colorIds;
