@@ -225,7 +225,7 @@ internal static class MarkerArrow
                 // The sides meet at ny = -notch and spread apart as ny rises, so the point is at
                 // the bottom and the flat top at ny = halfMin. Multiplying by slopeScale turns the
                 // line's value into a perpendicular distance from the slanted side.
-                float width = (0.61538464f * (ny - -notch) - Mathf.Abs(nx)) * slopeScale;
+                float width = (0.61538464f * (ny + notch) - Mathf.Abs(nx)) * slopeScale;
                 // The smaller of the two is the signed distance to the nearest edge of the shape.
                 float distance = Mathf.Min(height, width);
 
